@@ -77,8 +77,7 @@ internal static class AppPaths
         // letters in a custom name stay literal.
         var resolvedFileName = normalizedFileName.Replace(
             "yyyyMMdd_HHmmss",
-            DateTime.Now.ToString("yyyyMMdd_HHmmss"),
-            StringComparison.Ordinal);
+            DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
         Directory.CreateDirectory(normalizedDirectory);
         return Path.Combine(normalizedDirectory, resolvedFileName);
@@ -338,7 +337,7 @@ internal static class AppStorage
 
         // -32000 is where Windows places minimised windows; a position at or beyond it would
         // reopen off screen, so both coordinates reset together.
-        if (state.X < -32000 || state.Y < -32000)
+        if (state.X <= -32000 || state.Y <= -32000)
         {
             state.X = fallback.X;
             state.Y = fallback.Y;
@@ -413,6 +412,24 @@ internal sealed class AppConfig
     public int RecordPageDisplaySeconds { get; set; } = 2;
     public string RecordOutputDirectory { get; set; } = AppPaths.Downloads;
     public string RecordOutputFileName { get; set; } = AppPaths.DefaultRecordingFileNamePattern;
+}
+
+internal enum WindowViewState
+{
+    Normal,
+    Minimized,
+    Maximized
+}
+
+/// <summary>
+/// Smooth is the recorder's name for Continuous; both are the same value, so either name reads
+/// back as the other.
+/// </summary>
+internal enum RecordScrollMode
+{
+    Continuous,
+    Smooth = Continuous,
+    Page
 }
 
 internal sealed class MemoData
