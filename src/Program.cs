@@ -11,7 +11,6 @@ internal static class Program
     internal static void Main(string[] args)
     {
         AppPaths.EnsureAllDirectories();
-        Application.EnableVisualStyles();
 
         int? memoIndex = null;
         for (var i = 0; i < args.Length; i++)

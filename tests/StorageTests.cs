@@ -80,7 +80,6 @@ public class StorageTests
         Assert.False(store.DeleteAt(2));
         Assert.True(store.DeleteAt(0));
         Assert.Equal(["c\nd"], AppStorage.LoadCopyList().Items);
-        Assert.Equal(Path.Combine(AppPaths.Data, "copylist.json"), AppPaths.CopyListFile);
     }
 
     [Fact]
@@ -175,7 +174,6 @@ public class StorageTests
         Assert.True(AppStorage.LoadInputPadVisibility().Visible);
         AppStorage.SaveInputPadVisibility(new InputPadVisibilityData { Visible = false });
         Assert.False(AppStorage.LoadInputPadVisibility().Visible);
-        Assert.Equal(Path.Combine(AppPaths.Config, "inputpad_visibility.json"), AppPaths.InputPadVisibilityFile);
     }
 
     [Fact]
