@@ -192,7 +192,8 @@ internal static class AppStorage
         return LoadOrCreate(
             AppPaths.CopyListFile,
             () => new CopyListData { Items = new List<string>(), UpdatedAt = DateTimeOffset.Now },
-            value => value ?? new CopyListData { Items = new List<string>(), UpdatedAt = DateTimeOffset.Now });
+            value => value ?? new CopyListData { Items = new List<string>(), UpdatedAt = DateTimeOffset.Now },
+            throwWhenUnreadable: true);
     }
 
     public static void SaveCopyList(CopyListData copyList)
@@ -278,11 +279,13 @@ internal static class AppStorage
 
     /// <summary>
     /// Every load rewrites the file, even when it read fine, so the stored JSON always matches the
-    /// sanitized values. Any failure, including unreadable JSON, replaces the file with sanitized
-    /// defaults; an unreadable file's contents are lost, and an exception from SaveJson inside the
-    /// catch propagates to the caller.
+    /// sanitized values. Any failure, including unreadable JSON, returns sanitized defaults; a file
+    /// that exists but can't be read is left as it is, so its contents aren't lost, and a missing
+    /// one is written with the defaults. With throwWhenUnreadable, such a file throws instead, so a
+    /// caller that saves what it loaded can't write the defaults over it. An exception from
+    /// SaveJson inside the catch propagates to the caller.
     /// </summary>
-    private static T LoadOrCreate<T>(string path, Func<T> createDefault, Func<T, T> sanitize)
+    private static T LoadOrCreate<T>(string path, Func<T> createDefault, Func<T, T> sanitize, bool throwWhenUnreadable = false)
     {
         try
         {
@@ -301,10 +304,11 @@ internal static class AppStorage
             SaveJson(path, sanitized);
             return sanitized;
         }
-        catch
+        catch when (!throwWhenUnreadable || !File.Exists(path))
         {
             var fallback = sanitize(createDefault());
-            SaveJson(path, fallback);
+            if (!File.Exists(path))
+                SaveJson(path, fallback);
             return fallback;
         }
     }

@@ -102,7 +102,7 @@ internal sealed class MemoEditForm : Form
         titleLabel.AutoEllipsis = true;
         titleLabel.Padding = new Padding(0);
         titleLabel.Font = new Font("Segoe UI", 10F, FontStyle.Bold, GraphicsUnit.Point);
-        titleLabel.Text = string.Empty;
+        titleLabel.Text = headerTitle ?? string.Empty;
 
         headerActions.Dock = DockStyle.Right;
         headerActions.AutoSize = true;
@@ -241,7 +241,8 @@ internal sealed class MemoEditForm : Form
             var selectionStart = editorBox.SelectionStart;
             var selectionLength = editorBox.SelectionLength;
             // A selection is deleted as a whole. Otherwise one character before the caret is
-            // removed. With the caret at position 0 and no selection, nothing changes.
+            // removed, or a whole CRLF line break. With the caret at position 0 and no selection,
+            // nothing changes.
             if (selectionLength > 0)
             {
                 editorBox.Text = editorBox.Text.Remove(selectionStart, selectionLength);
@@ -249,8 +250,9 @@ internal sealed class MemoEditForm : Form
             }
             else if (selectionStart > 0)
             {
-                editorBox.Text = editorBox.Text.Remove(selectionStart - 1, 1);
-                editorBox.SelectionStart = selectionStart - 1;
+                var length = selectionStart > 1 && editorBox.Text.Substring(selectionStart - 2, 2) == "\r\n" ? 2 : 1;
+                editorBox.Text = editorBox.Text.Remove(selectionStart - length, length);
+                editorBox.SelectionStart = selectionStart - length;
             }
 
             editorBox.SelectionLength = 0;

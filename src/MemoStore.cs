@@ -100,8 +100,8 @@ internal sealed class MemoStore
     }
 
     /// <summary>
-    /// Rewrites the file in the current format, or creates it. An unreadable file becomes an empty
-    /// list here.
+    /// Rewrites the file in the current format, or creates it. An unreadable file throws here and
+    /// is left as it is.
     /// </summary>
     private void EnsureFileExists()
     {
@@ -114,8 +114,8 @@ internal sealed class MemoStore
 
     private static List<string> LoadItemsCore()
     {
-        // Any read or parse failure returns an empty list. The next save then overwrites the
-        // unreadable file.
+        // A missing file is an empty list. A file that exists but can't be read or parsed throws,
+        // so no save overwrites the memos it holds.
         try
         {
             if (!File.Exists(AppPaths.MemoFile))
@@ -144,7 +144,7 @@ internal sealed class MemoStore
                 }
             }
         }
-        catch
+        catch when (!File.Exists(AppPaths.MemoFile))
         {
         }
 

@@ -96,6 +96,10 @@ public class ProgramTests
             Assert.Equal("。", Clipboard.GetText());
             Click(form, "🗑");
             Assert.Equal("", editor.Text);
+            editor.Text = "a\r\nb";
+            editor.Select(3, 0);
+            Click(form, "⌫");
+            Assert.Equal("ab", editor.Text);
 
             // The header needs 446 pixels for every button; at 300 the last three go.
             form.Width = 300;

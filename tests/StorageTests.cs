@@ -53,8 +53,11 @@ public class StorageTests
         Assert.Equal(["s", "t", "u"], store.Items);
         File.WriteAllText(AppPaths.MemoFile, """{"Text":"single"}""");
         Assert.Equal(["single"], store.Items);
-        File.WriteAllText(AppPaths.MemoFile, "{ not json");
-        Assert.Empty(store.Items);
+        // A file that can't be read throws and is kept, so no save writes over its memos.
+        File.WriteAllText(AppPaths.MemoFile, """{"Items":["kept",""");
+        Assert.ThrowsAny<JsonException>(() => store.Promote("new"));
+        Assert.ThrowsAny<JsonException>(() => new MemoStore());
+        Assert.Equal("""{"Items":["kept",""", File.ReadAllText(AppPaths.MemoFile));
 
         File.WriteAllText(AppPaths.MemoFile, JsonSerializer.Serialize(new { Items = Enumerable.Range(0, 250).Select(i => $"m{i}") }));
         Assert.Equal(200, store.Items.Count);
@@ -79,6 +82,10 @@ public class StorageTests
         Assert.False(store.DeleteAt(2));
         Assert.True(store.DeleteAt(0));
         Assert.Equal(["c\nd"], AppStorage.LoadCopyList().Items);
+
+        File.WriteAllText(AppPaths.CopyListFile, """{"Items":["kept",""");
+        Assert.ThrowsAny<JsonException>(() => store.Promote("new"));
+        Assert.Equal("""{"Items":["kept",""", File.ReadAllText(AppPaths.CopyListFile));
     }
 
     [Fact]
@@ -108,7 +115,7 @@ public class StorageTests
 
         File.WriteAllText(AppPaths.ConfigFile, "{ not json");
         Assert.Equal(1280, AppStorage.LoadConfig().Width);
-        Assert.Equal(1280, JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(AppPaths.ConfigFile))!.Width);
+        Assert.Equal("{ not json", File.ReadAllText(AppPaths.ConfigFile));
     }
 
     [Fact]
@@ -178,6 +185,10 @@ public class StorageTests
     [Fact]
     public void SingleMemoAndCopyListAreSavedWithTheTime()
     {
+        File.WriteAllText(AppPaths.MemoFile, """{"Text":"kept""");
+        Assert.Equal("", AppStorage.LoadMemo().Text);
+        Assert.Equal("""{"Text":"kept""", File.ReadAllText(AppPaths.MemoFile));
+
         var before = DateTimeOffset.Now.AddSeconds(-1);
         AppStorage.SaveMemo(new MemoData { Text = "memo", UpdatedAt = DateTimeOffset.MinValue });
         var memo = AppStorage.LoadMemo();
