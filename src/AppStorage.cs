@@ -362,8 +362,8 @@ internal static class AppStorage
 
         // Any other enum value, including out-of-range numbers read from JSON, resets to Normal;
         // Minimized is never restored.
-        if (config.WindowState != WindowViewState.Normal && config.WindowState != WindowViewState.Maximized)
-            config.WindowState = WindowViewState.Normal;
+        if (config.WindowState != FormWindowState.Normal && config.WindowState != FormWindowState.Maximized)
+            config.WindowState = FormWindowState.Normal;
 
         if (string.IsNullOrWhiteSpace(config.LastMainUrl))
             config.LastMainUrl = "https://www.google.com/";
@@ -402,7 +402,7 @@ internal sealed class AppConfig
     public int Y { get; set; } = 100;
     public int Width { get; set; } = 1280;
     public int Height { get; set; } = 900;
-    public WindowViewState WindowState { get; set; }
+    public FormWindowState WindowState { get; set; }
     public string LastMainUrl { get; set; } = "https://www.google.com/";
 
     // 録画関連
@@ -416,13 +416,6 @@ internal sealed class AppConfig
     public int RecordPageDisplaySeconds { get; set; } = 2;
     public string RecordOutputDirectory { get; set; } = AppPaths.Downloads;
     public string RecordOutputFileName { get; set; } = AppPaths.DefaultRecordingFileNamePattern;
-}
-
-internal enum WindowViewState
-{
-    Normal,
-    Minimized,
-    Maximized
 }
 
 /// <summary>

@@ -102,16 +102,16 @@ public class StorageTests
              "RecordPageDisplaySeconds":0,"RecordOutputDirectory":" ","RecordOutputFileName":"clip"}
             """);
         config = AppStorage.LoadConfig();
-        Assert.Equal((1280, 900, WindowViewState.Normal, "https://www.google.com/"), (config.Width, config.Height, config.WindowState, config.LastMainUrl));
+        Assert.Equal((1280, 900, FormWindowState.Normal, "https://www.google.com/"), (config.Width, config.Height, config.WindowState, config.LastMainUrl));
         Assert.Equal((120, 0, 0, RecordScrollMode.Continuous, 2), (config.RecordScrollSpeed, config.RecordStartDelaySeconds, config.RecordScrollDelaySeconds, config.RecordScrollMode, config.RecordPageDisplaySeconds));
         Assert.Equal((AppPaths.Downloads, "clip.mp4"), (config.RecordOutputDirectory, config.RecordOutputFileName));
 
-        config.WindowState = WindowViewState.Maximized;
+        config.WindowState = FormWindowState.Maximized;
         config.RecordScrollMode = RecordScrollMode.Page;
         config.Width = 10;
         AppStorage.SaveConfig(config);
         config = AppStorage.LoadConfig();
-        Assert.Equal((1280, WindowViewState.Maximized, RecordScrollMode.Page), (config.Width, config.WindowState, config.RecordScrollMode));
+        Assert.Equal((1280, FormWindowState.Maximized, RecordScrollMode.Page), (config.Width, config.WindowState, config.RecordScrollMode));
 
         File.WriteAllText(AppPaths.ConfigFile, "{ not json");
         Assert.Equal(1280, AppStorage.LoadConfig().Width);
