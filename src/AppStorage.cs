@@ -418,14 +418,9 @@ internal sealed class AppConfig
     public string RecordOutputFileName { get; set; } = AppPaths.DefaultRecordingFileNamePattern;
 }
 
-/// <summary>
-/// Smooth is the recorder's name for Continuous; both are the same value, so either name reads
-/// back as the other.
-/// </summary>
 internal enum RecordScrollMode
 {
     Continuous,
-    Smooth = Continuous,
     Page
 }
 

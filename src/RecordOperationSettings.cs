@@ -22,8 +22,8 @@ internal sealed class RecordOperationSettings
         // becomes 1.
         ScrollSpeedPxPerSec = Math.Max(1, scrollSpeedPxPerSec);
         // Any value other than Page, including undefined enum values cast from an int, falls back
-        // to Smooth.
-        ScrollMode = scrollMode == RecordScrollMode.Page ? RecordScrollMode.Page : RecordScrollMode.Smooth;
+        // to Continuous.
+        ScrollMode = scrollMode == RecordScrollMode.Page ? RecordScrollMode.Page : RecordScrollMode.Continuous;
         // Each page shows for at least one second, so 0 becomes 1.
         PageDisplaySeconds = Math.Max(1, pageDisplaySeconds);
         OutputDirectory = AppPaths.NormalizeRecordingDirectory(outputDirectory);

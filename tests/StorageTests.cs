@@ -125,7 +125,7 @@ public class StorageTests
         var settings = new RecordOperationSettings(config.RecordStartDelaySeconds, config.RecordScrollEnabled,
             config.RecordScrollDelaySeconds, config.RecordScrollSpeed, config.RecordScrollMode,
             config.RecordPageDisplaySeconds, config.RecordOutputDirectory, config.RecordOutputFileName);
-        Assert.Equal((120, RecordScrollMode.Smooth, 2, AppPaths.Downloads), (settings.ScrollSpeedPxPerSec, settings.ScrollMode, settings.PageDisplaySeconds, settings.OutputDirectory));
+        Assert.Equal((120, RecordScrollMode.Continuous, 2, AppPaths.Downloads), (settings.ScrollSpeedPxPerSec, settings.ScrollMode, settings.PageDisplaySeconds, settings.OutputDirectory));
 
         settings = new RecordOperationSettings(-1, false, -2, 0, (RecordScrollMode)7, 0, " ", " clip ");
         Assert.Equal((0, 0, 1, RecordScrollMode.Continuous, 1), (settings.RecordStartDelaySeconds, settings.ScrollStartDelaySeconds, settings.ScrollSpeedPxPerSec, settings.ScrollMode, settings.PageDisplaySeconds));
