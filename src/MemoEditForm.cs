@@ -463,10 +463,10 @@ internal sealed class MemoEditForm : Form
         // This sends Win+H as press Win, press H, release H, release Win. Win must stay down until
         // H is released, or the system sees two separate key presses. The keys go to whichever
         // window has focus, which is why callers activate the form and focus the editor first.
-        keybd_event(VkLwin, 0, 0, unchecked((nuint)0));
-        keybd_event(VkH, 0, 0, unchecked((nuint)0));
-        keybd_event(VkH, 0, KeyeventfKeyup, unchecked((nuint)0));
-        keybd_event(VkLwin, 0, KeyeventfKeyup, unchecked((nuint)0));
+        keybd_event(VkLwin, 0, 0, 0);
+        keybd_event(VkH, 0, 0, 0);
+        keybd_event(VkH, 0, KeyeventfKeyup, 0);
+        keybd_event(VkLwin, 0, KeyeventfKeyup, 0);
     }
 
     private void BeginAutoStartVoiceTyping()
