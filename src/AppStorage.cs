@@ -164,7 +164,7 @@ internal static class AppStorage
         return LoadOrCreate(
             AppPaths.ConfigFile,
             () => AppConfig.CreateDefault(),
-            defaultValue => SanitizeConfig(defaultValue));
+            value => SanitizeConfig(value));
     }
 
     public static void SaveConfig(AppConfig config)

@@ -341,16 +341,16 @@ internal sealed class MemoEditForm : Form
             }
         }
 
-        var primary = Owner != null
+        var workingArea = Owner != null
             ? Screen.FromControl(Owner).WorkingArea
             : Screen.FromControl(this).WorkingArea;
         // If the saved rectangle touches no screen, it is recentred on the owner's screen and
         // capped to that working area. For example, a saved 800×600 window on a 1280×720 area
         // keeps its size and is placed at (240, 60) plus the area's origin.
-        var width = Math.Min(bounds.Width, Math.Max(240, primary.Width));
-        var height = Math.Min(bounds.Height, Math.Max(180, primary.Height));
-        var x = primary.Left + Math.Max(0, (primary.Width - width) / 2);
-        var y = primary.Top + Math.Max(0, (primary.Height - height) / 2);
+        var width = Math.Min(bounds.Width, Math.Max(240, workingArea.Width));
+        var height = Math.Min(bounds.Height, Math.Max(180, workingArea.Height));
+        var x = workingArea.Left + Math.Max(0, (workingArea.Width - width) / 2);
+        var y = workingArea.Top + Math.Max(0, (workingArea.Height - height) / 2);
         return new Rectangle(x, y, width, height);
     }
 
