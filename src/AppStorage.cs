@@ -480,7 +480,7 @@ internal sealed class CopyListStore
     }
 
     public IReadOnlyList<string> Items
-        => ExecuteLocked<IReadOnlyList<string>>(() => LoadItemsCore());
+        => ExecuteLocked(LoadItemsCore);
 
     public bool Promote(string? text)
     {

@@ -310,9 +310,7 @@ internal sealed class MemoEditForm : Form
         }
 
         var state = AppStorage.LoadMemoEditWindowState();
-        var bounds = new Rectangle(state.X, state.Y, state.Width, state.Height);
-        bounds = EnsureVisible(bounds);
-        Bounds = bounds;
+        Bounds = EnsureVisible(new Rectangle(state.X, state.Y, state.Width, state.Height));
     }
 
     private void CenterToOwnerWithCurrentSize()
