@@ -241,8 +241,7 @@ internal static class AppStorage
 
     public static void AppendLog(string message)
     {
-        // Uses the same "yyyyMMdd.log" naming as LogFileForDate, so each day has its own file.
-        var logFile = Path.Combine(AppPaths.Logs, $"{DateTime.Now:yyyyMMdd}.log");
+        var logFile = AppPaths.LogFileForDate(DateTime.Now);
         var lineValue = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{Environment.NewLine}";
 
         // The lock only orders writers within this process; FileShare.Read lets viewers read the
