@@ -8,7 +8,8 @@ using RenriRa;
 
 /// <summary>
 /// Runs the program's own start, Program.Main, in this process and works its Memo Edit window
-/// through the window's own buttons; jobs 4 and 6 start the built program as a user does.
+/// through the window's own buttons; the voice and profile slot tests start the built program as a
+/// user does.
 /// </summary>
 public class ProgramTests
 {
